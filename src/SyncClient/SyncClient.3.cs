@@ -432,6 +432,12 @@ namespace SyncClient
             _logger.LogInformation("Sync Ended.");
         }
 
+        private async Task SyncContactsAndFidelityCards()
+        {
+            await SyncInBigLastUpdateTime<ContactDto, Contact>("Contacts", dto => new object[] { dto.ContactCode });
+            await SyncInBigLastUpdateTime<FidelityCardDto, FidelityCard>("FidelityCards", dto => new object[] { dto.FidelityCardCode });
+        }
+
         /// <summary>
         /// Pulls only movements changed since the newest local ModifyTime, then upserts them by
         /// MovementId.

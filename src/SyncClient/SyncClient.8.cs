@@ -13,6 +13,9 @@ namespace SyncClient
 {
     public partial class SyncClient
     {
+        private const int MAX_TRANSFER_MOVEMENT_QTY = 100;
+        private string _serverApiUrl = "";
+
         public async Task SynchronizeAsync(string serverApiUrl)
         {
             _serverApiUrl = serverApiUrl;
@@ -62,6 +65,21 @@ namespace SyncClient
             {
                 _logger.LogError(ex, $"Error uploading {typeof(TDto).Name}s");
             }
+        }
+
+        private async Task<UploadResultDto> UploadDtosAsync<TDto>(string actionName, IEnumerable<object> entities)
+        {
+            List<TDto> dtos = _mapper.Map<List<TDto>>(entities);
+            HttpResponseMessage response = await client.PostAsJsonAsync(_serverApiUrl + actionName, dtos);
+            response.EnsureSuccessStatusCode();
+            return await response.Content.ReadFromJsonAsync<UploadResultDto>() ?? new UploadResultDto();
+        }
+
+        private async Task AssignSyncDateAsync<TEntity>(List<TEntity> entities, DateTime syncDate) where TEntity : class
+        {
+            foreach (TEntity entity in entities)
+                _context.Entry(entity).Property("LastUpdateTime").CurrentValue = syncDate;
+            await _context.SaveChangesAsync();
         }
 
         private async Task DownloadTable<TDto, TEntity>(string tableName, Func<TDto, object[]> keySelector, bool useIdentityInsert) where TEntity : class, ILastUpdateTime
@@ -119,7 +137,7 @@ namespace SyncClient
                 {
                     List<Movement> currentMovements = movements.Skip(i).Take(MAX_TRANSFER_MOVEMENT_QTY).ToList();
                     List<MovementDto> movementDtos = _mapper.Map<List<MovementDto>>(currentMovements);
-                    HttpResponseMessage? response = await _httpClient.PostAsJsonAsync(_serverApiUrl +
+                    HttpResponseMessage? response = await client.PostAsJsonAsync(_serverApiUrl +
                         ("movements/transfermovements"), movementDtos);
                     int serverKeyLastMovement = await response.Content.ReadFromJsonAsync<int>();
 
@@ -145,7 +163,7 @@ namespace SyncClient
 
                     // The correction must be posted after the renumbering, because it sends the
                     // DTOs carrying both OldKey and the new MovementId.
-                    response = await _httpClient.PostAsJsonAsync(_serverApiUrl +
+                    response = await client.PostAsJsonAsync(_serverApiUrl +
                         ("movements/correctoldkeymovements"), movementDtos);
                     DateTime lastUpdateTime = await response.Content.ReadFromJsonAsync<DateTime>();
 

@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Models;
-using SyncClient.Models;
 using System.Net.Http.Json;
 
 
@@ -406,7 +405,7 @@ where TEntity : class
             string lastUpdateTimeUri = Uri.EscapeDataString(lastUpdateTime.ToString("o")); // Use ISO 8601 format for consistency
 
             string uri = $"{tableName}?lastUpdateTime={lastUpdateTimeUri}";
-            await SyncInBig(tableName, keySelector, useIdentityInsert, uri);
+            await SyncInBig<TDto, TEntity>(tableName, keySelector, useIdentityInsert, uri);
         }
         public async Task SyncInBigLastUpdateTime<TDto, TEntity>(string tableName, Func<TDto, object[]> keySelector, bool useIdentityInsert = false)
  where TEntity : class, ILastUpdateTime
@@ -417,7 +416,24 @@ where TEntity : class
             string lastUpdateTimeUri = Uri.EscapeDataString(lastUpdateTime.ToString("o")); // Use ISO 8601 format for consistency
 
             string uri = $"{tableName}?lastUpdateTime={lastUpdateTimeUri}";
-            await SyncInBig(tableName, keySelector, useIdentityInsert, uri);
+            await SyncInBig<TDto, TEntity>(tableName, keySelector, useIdentityInsert, uri);
+        }
+
+        public async Task SyncInBig<TDto, TEntity>(string tableName, Func<TDto, object[]> keySelector, bool useIdentityInsert, string uri)
+        where TEntity : class
+        {
+            try
+            {
+                _logger.LogInformation("Getting " + tableName);
+
+                var dtos = await GetBigDtos<TDto, TEntity>(uri);
+                CheckDtos(dtos, tableName);
+                await UpsertDtos<TDto, TEntity>(tableName, keySelector, useIdentityInsert, dtos);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error downloading " + tableName);
+            }
         }
 
         public async Task SyncLayouts()
