@@ -9,7 +9,9 @@ using Microsoft.EntityFrameworkCore;
 class Program
 {
     /// <summary>
-    /// Runs a single outbound POS sync pass and exits; no loop or scheduling happens here.
+    /// Runs a single sync pass and exits; no loop or scheduling happens here. An optional second
+    /// argument after the settings file picks the pass: out (default, outbound POS sync), in
+    /// (inbound sync), images (product images) or articles (article sync).
     /// </summary>
     static void Main(string[] args)
     {
@@ -57,7 +59,14 @@ class Program
             var syncClient = provider.GetRequiredService<SyncClient.SyncClient>();
             // Wait blocks Main until the pass finishes; a failure surfaces as an
             // AggregateException wrapping the real error.
-            syncClient.SyncOutPos().Wait();
+            var pass = (args.Length > 1 ? args[1] : "out") switch
+            {
+                "in" => syncClient.StartSyncIn(),
+                "images" => syncClient.SyncInProductImagesPOS(),
+                "articles" => syncClient.SynchronizeAsync(configuration["SyncWebApiEndpoint"]!),
+                _ => syncClient.SyncOutPos(),
+            };
+            pass.Wait();
 
         }
     }
