@@ -48,7 +48,7 @@ namespace SyncClient
                 // A company id of 0 means no company filter is sent.
                 if (companyId != 0)
                 {
-                    uri += $"&companyId ={companyId}";
+                    uri += $"&companyId={companyId}";
                 }
                 _logger.LogInformation("Getting " + tableName);
                 var dtos = await GetBigDtos<ProductDto, Entities.Entities.Product>(uri);
@@ -65,7 +65,7 @@ namespace SyncClient
                 }
                 if (companyId != 0)
                 {
-                    uri += $"&companyId ={companyId}";
+                    uri += $"&companyId={companyId}";
                 }
                 _logger.LogInformation("Getting " + tableName);
                 var dtos4 = await GetBigDtos<ProductFeatureDto, Entities.Entities.ProductFeature>(uri);
@@ -82,7 +82,7 @@ namespace SyncClient
                 }
                 if (companyId != 0)
                 {
-                    uri += $"&companyId ={companyId}";
+                    uri += $"&companyId={companyId}";
                 }
                 _logger.LogInformation("Getting " + tableName);
                 var dtos3 = await GetBigDtos<ProductSupplierDto, Entities.Entities.ProductSupplier>(uri);
@@ -102,7 +102,7 @@ namespace SyncClient
                 }
                 if (companyId != 0)
                 {
-                    uri += $"&companyId ={companyId}";
+                    uri += $"&companyId={companyId}";
                 }
 
                 _logger.LogInformation("Getting " + tableName);
@@ -126,7 +126,7 @@ namespace SyncClient
                 }
                 if (companyId != 0)
                 {
-                    uri += $"&companyId ={companyId}";
+                    uri += $"&companyId={companyId}";
                 }
                 _logger.LogInformation("Getting " + tableName);
                 var dtos1 = await GetBigDtos<StyleBarcodeDto, Entities.Entities.StyleBarcode>(uri);
