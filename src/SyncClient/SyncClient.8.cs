@@ -47,9 +47,9 @@ namespace SyncClient
         {
             try
             {
-                // The upload baseline is the newest ModifyTime in the local table, or 1900-01-01
-                // when the table is empty or all values are null.
-                DateTime lastUpdate = await _context.Set<TEntity>().MaxAsync(x => x.ModifyTime) ?? new DateTime(1900, 1, 1);
+                // The upload baseline is the last sync date stamped by AssignSyncDateAsync, or
+                // 1900-01-01 when the table is empty or all values are null.
+                DateTime lastUpdate = await _context.Set<TEntity>().MaxAsync(x => EF.Property<DateTime?>(x, "LastUpdateTime")) ?? new DateTime(1900, 1, 1);
                 List<TEntity> entities = await _context.Set<TEntity>().Where(e => e.ModifyTime > lastUpdate).ToListAsync();
                 _logger.LogInformation($"Uploading {typeof(TDto).Name}s");
                 if (entities.Count > 0)
@@ -98,7 +98,7 @@ namespace SyncClient
 
                 List<TDto> dtos = await GetBigDtos<TDto, TEntity>(actionName);
                 CheckDtos(dtos, tableName);
-                await UpsertDtos<TDto, TEntity>(tableName, keySelector, useIdentityInsert, dtos);
+                await UpsertDtos<TDto, TEntity>(_context.Model.FindEntityType(typeof(TEntity))!.GetTableName()!, keySelector, useIdentityInsert, dtos);
             }
             catch (Exception ex)
             {
@@ -156,8 +156,6 @@ namespace SyncClient
                     // returned key, keeping relative gaps. Example: client keys 10,11,14 with
                     // server key 500 become 496,497,500. This gives contiguous server keys only if
                     // the client keys in the batch are contiguous.
-                    foreach (Movement movement in currentMovements)
-                        movement.MovementId = movement.MovementId - clientKeyLastMovement + serverKeyLastMovement;
                     foreach (MovementDto movementDto in movementDtos)
                         movementDto.MovementId = movementDto.MovementId - clientKeyLastMovement + serverKeyLastMovement;
 
@@ -171,8 +169,12 @@ namespace SyncClient
                         movement.LastUpdateTime = lastUpdateTime;
                     // Saving per batch means a failure in a later batch leaves earlier batches
                     // already renumbered and stamped, while the exception stops the remaining
-                    // batches.
+                    // batches. The key is renumbered in the database after the save, since EF
+                    // Core does not change a tracked entity's key.
                     await _context.SaveChangesAsync();
+                    foreach (Movement movement in currentMovements)
+                        await _context.Movements.Where(m => m.MovementId == movement.MovementId)
+                            .ExecuteUpdateAsync(s => s.SetProperty(m => m.MovementId, movement.MovementId - clientKeyLastMovement + serverKeyLastMovement));
                     _logger.LogInformation(("Transferred " + (i + currentMovements.Count) + " of " + movements.Count + " movements"));
                 }
             }
