@@ -339,32 +339,32 @@ namespace SyncClient
         }
 
         /// <summary>
-        /// This fully replaces the table: every local row is deleted before the server copy is
-        /// loaded. If the load fails, the table stays empty.
+        /// This fully replaces the table when head office flags it: every local row is deleted
+        /// before the server copy is loaded. If the load fails, the table stays empty.
         /// </summary>
         private async Task SyncTileMenuStyle()
         {
-            await _context.TileMenuStyles.ExecuteDeleteAsync();
+            if (IsTableUpdated("tilemenustyles")) await _context.TileMenuStyles.ExecuteDeleteAsync();
             await SyncUpdatedTable<TileMenuStyleDto, TileMenuStyle>("TileMenuStyles", dto => new object[] { dto.TileMenuStyleId }, true);
         }
 
         private async Task SyncTileMenuCategory()
         {
             // This table is cleared and reloaded in full.
-            await _context.TileMenuCategories.ExecuteDeleteAsync();
+            if (IsTableUpdated("tilemenucategories")) await _context.TileMenuCategories.ExecuteDeleteAsync();
             await SyncUpdatedTable<TileMenuCategoryDto, TileMenuCategory>("TileMenuCategories", dto => new object[] { dto.TileMenuCategoryId }, true);
         }
 
         private async Task SyncStoreClusterDetail()
         {
             // This table is cleared and reloaded in full.
-            await _context.StoreClusterDetails.ExecuteDeleteAsync();
+            if (IsTableUpdated("storeclusterdetails")) await _context.StoreClusterDetails.ExecuteDeleteAsync();
             await SyncUpdatedTable<StoreClusterDetailDto, StoreClusterDetail>("StoreClusterDetails", dto => new object[] { dto.StoreClusterDetailId }, true);
         }
         private async Task SyncInDefaultCause()
         {
             // This table is cleared and reloaded in full.
-            await _context.DefaultCauses.ExecuteDeleteAsync();
+            if (IsTableUpdated("defaultcauses")) await _context.DefaultCauses.ExecuteDeleteAsync();
             await SyncUpdatedTable<DefaultCauseDto, DefaultCause>("DefaultCauses", dto => new object[] { dto.DefaultCauseId }, true);
         }
 
@@ -373,21 +373,21 @@ namespace SyncClient
         {
             // Role-permission rows are deleted before the permissions and reloaded after them, so
             // they are never present without their permissions.
-            await _context.SecuritySystemRolePermissions.ExecuteDeleteAsync();
-            await _context.SecuritySystemPermissions.ExecuteDeleteAsync();
+            if (IsTableUpdated("securitysystemrole_permissions")) await _context.SecuritySystemRolePermissions.ExecuteDeleteAsync();
+            if (IsTableUpdated("securitysystempermissions")) await _context.SecuritySystemPermissions.ExecuteDeleteAsync();
             await SyncUpdatedTable<SecuritySystemPermissionDto, SecuritySystemPermission>("SecuritySystemPermissions", dto => new object[] { dto.Oid },false);
             await SyncUpdatedTable<SecuritySystemRolePermissionDto, SecuritySystemRolePermission>("SecuritySystemRole_Permissions", dto => new object[] { dto.Oid },false);
         }
         private async Task SyncSecuritySystemUserUsers_Store()
         {
             // This table is cleared and reloaded in full.
-            await _context.SecuritySystemUserUsersStores.ExecuteDeleteAsync();
+            if (IsTableUpdated("securitysystemuserusers_stores")) await _context.SecuritySystemUserUsersStores.ExecuteDeleteAsync();
             await SyncUpdatedTable<SecuritySystemUserUsersStoreDto, SecuritySystemUserUsersStore>("SecuritySystemUserUsers_Stores", dto => new object[] { dto.Oid },false);
         }
         private async Task SyncSecuritySystemUserUsers_SecuritySystemRoleRoles()
         {
             // This table is cleared and reloaded in full.
-            await _context.SecuritySystemUserUsersSecuritySystemRoleRoles.ExecuteDeleteAsync();
+            if (IsTableUpdated("securitysystemuserusers_securitysystemroleroles")) await _context.SecuritySystemUserUsersSecuritySystemRoleRoles.ExecuteDeleteAsync();
             await SyncUpdatedTable<SecuritySystemUserUsersSecuritySystemRoleRoleDto, SecuritySystemUserUsersSecuritySystemRoleRole>("SecuritySystemUserUsers_SecuritySystemRoleRoles", dto => new object[] { dto.Oid },false);
         }
     }
