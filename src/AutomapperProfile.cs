@@ -194,5 +194,13 @@ public class AutomapperProfile : Profile
         CreateMap<ContactClusterDetail, ContactClusterDetailDto>().ReverseMap();
         CreateMap<ProductContainer, ProductContainerDto>().ReverseMap();
         CreateMap<ProductContainerDetail, ProductContainerDetailDto>().ReverseMap();
+        CreateMap<Article, ArticleDto>().ReverseMap();
+        CreateMap<Category, CategoryDto>().ReverseMap();
+        CreateMap<Article2Category, Article2CategoryDto>().ReverseMap();
+        CreateMap<Barcode, BarcodeDto>().ReverseMap();
+        CreateMap<SpecialOperation, SpecialOperationDto>().ReverseMap();
+        CreateMap<SpecialOffer, SpecialOfferDto>().ReverseMap();
+        CreateMap<SpecialOffer2Article, SpecialOffer2ArticleDto>().ReverseMap();
+        CreateMap<FidelityCardLevel, FidelityCardLevelDto>().ReverseMap();
     }
 }
