@@ -1,0 +1,96 @@
+using System.Reflection;
+using System.Text.Json.Nodes;
+using Entities.Entities;
+using HeadOffice;
+
+namespace SyncClient.Tests;
+
+// The rules and error paths the passes rest on.
+public class RuleTests
+{
+    [Fact]
+    public void SettingsErrorsStopTheProgramWithTheirMessage()
+    {
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            SyncRun.RunProgram("/no/such/settings.json");
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        Assert.Equal("Configuration file not found: /no/such/settings.json", output.ToString().Trim());
+
+        var settings = Path.GetTempFileName();
+        File.WriteAllText(settings, """{ "SyncWebApiEndpoint": "http://127.0.0.1:1/api/" }""");
+        var error = Assert.Throws<TargetInvocationException>(() => SyncRun.RunProgram(settings));
+        Assert.Equal("Cannot find database connection string 'LocalDatabase' in appsettings.json", error.InnerException!.Message);
+
+        File.WriteAllText(settings, """{ "ConnectionStrings": { "LocalDatabase": "Server=127.0.0.1,1;Encrypt=False" } }""");
+        error = Assert.Throws<TargetInvocationException>(() => SyncRun.RunProgram(settings));
+        Assert.Equal("SyncWebApiEndpoint not configured in appsettings.json", error.InnerException!.Message);
+    }
+
+    [Fact]
+    public async Task TableUpdatesDecideWhichTablesLoadAndUnflaggedTablesKeepTheirRows()
+    {
+        await using var run = await SyncRun.StartAsync("""
+        {
+          "Stores": [ { "storeId": 1, "companyId": 3 } ],
+          "BarcodeTypes": [ { "barcodeTypeId": 1 } ],
+          "TileMenuStyles": [ { "tileMenuStyleId": 1 } ]
+        }
+        """);
+        run.Run("in");
+        using (var db = run.Db())
+        {
+            db.Set<Store>().Single().CompanyId = 9;
+            await db.SaveChangesAsync();
+        }
+        run.Hq.SetRows("BarcodeTypes", JsonNode.Parse("""[ { "barcodeTypeId": 1 }, { "barcodeTypeId": 2 } ]""")!.AsArray());
+
+        run.Run("in");
+
+        using var check = run.Db();
+        Assert.Equal([1, 2], check.Set<BarcodeType>().Select(x => x.BarcodeTypeId).OrderBy(x => x));
+        Assert.Equal(9, check.Set<Store>().Single().CompanyId);
+        Assert.Single(check.TileMenuStyles);
+    }
+
+    [Fact]
+    public async Task CompanyAndClusterFiltersReachHeadOffice()
+    {
+        await using var run = await SyncRun.StartAsync("""
+        {
+          "Stores": [ { "storeId": 1, "companyId": 3 } ],
+          "ClusterCategories": [ { "clusterCategoryId": 1, "code": "DST" } ],
+          "StoreClusters": [ { "storeClusterId": 5, "clusterCategoryId": 1 } ],
+          "StoreClusterDetails": [ { "storeClusterDetailId": 1, "storeClusterId": 5, "storeId": 1 } ],
+          "Products": [
+            { "productId": "P1", "companyId": 3, "distributionStoreClusterId": 5 },
+            { "productId": "P2", "companyId": 4 },
+            { "productId": "P3", "distributionStoreClusterId": 6 } ]
+        }
+        """);
+
+        run.Run("in");
+
+        using var check = run.Db();
+        Assert.Equal(["P1"], check.Products.Select(x => x.ProductId));
+    }
+
+    [Fact]
+    public async Task PagingReadsEveryPageAndEndsQuietlyOnNotFound()
+    {
+        var contacts = new JsonArray(Enumerable.Range(1, 2000).Select(i => (JsonNode)new JsonObject { ["contactCode"] = $"C{i}", ["contactId"] = i }).ToArray());
+        await using var run = await SyncRun.StartAsync(new JsonObject { ["contacts/download"] = contacts }.ToJsonString());
+
+        run.Run("articles");
+
+        using var check = run.Db();
+        Assert.Equal(2000, check.Contacts.Count());
+    }
+}
