@@ -63,7 +63,7 @@ public static class HeadOfficeApi
                 {
                     return Results.BadRequest();
                 }
-                store.Upsert("Movements", corrected, "MovementId");
+                store.Upsert("Movements", corrected, "OldKey");
                 return Json(DateTime.Now);
             case "movements/uploadmovements":
                 if (body is not JsonArray uploaded)
