@@ -61,7 +61,7 @@ public class RuleTests
     }
 
     [Fact]
-    public async Task CompanyAndClusterFiltersReachHeadOffice()
+    public async Task CompanyClusterAndRegisterFiltersReachHeadOffice()
     {
         await using var run = await SyncRun.StartAsync("""
         {
@@ -72,7 +72,8 @@ public class RuleTests
           "Products": [
             { "productId": "P1", "companyId": 3, "distributionStoreClusterId": 5 },
             { "productId": "P2", "companyId": 4 },
-            { "productId": "P3", "distributionStoreClusterId": 6 } ]
+            { "productId": "P3", "distributionStoreClusterId": 6 },
+            { "productId": "P4", "cashRegister": 2 } ]
         }
         """);
 
