@@ -14,13 +14,11 @@ namespace SyncClient.Tests;
 public sealed class SyncRun : IAsyncDisposable
 {
     private readonly SqlServerStandIn _sql;
-    private readonly string _connectionString;
 
-    private SyncRun(SqlServerStandIn sql, WebApplication hq, string connectionString, string settingsPath)
+    private SyncRun(SqlServerStandIn sql, WebApplication hq, string settingsPath)
     {
         _sql = sql;
         Hq = hq;
-        _connectionString = connectionString;
         SettingsPath = settingsPath;
     }
 
@@ -33,14 +31,13 @@ public sealed class SyncRun : IAsyncDisposable
         var hqFile = Path.GetTempFileName();
         File.WriteAllText(hqFile, hqRows);
         var hq = await HeadOfficeApi.StartAsync("http://127.0.0.1:0", hqFile);
-        var connectionString = sql.ConnectionString;
         var settingsPath = Path.GetTempFileName();
         File.WriteAllText(settingsPath, new JsonObject
         {
-            ["ConnectionStrings"] = new JsonObject { ["LocalDatabase"] = connectionString },
+            ["ConnectionStrings"] = new JsonObject { ["LocalDatabase"] = sql.ConnectionString },
             ["SyncWebApiEndpoint"] = hq.Urls.First() + "/api/",
         }.ToJsonString());
-        return new SyncRun(sql, hq, connectionString, settingsPath);
+        return new SyncRun(sql, hq, settingsPath);
     }
 
     public static void RunProgram(params string[] args)
@@ -55,7 +52,7 @@ public sealed class SyncRun : IAsyncDisposable
 
     public AppDbContext Db()
     {
-        return new AppDbContext(new DbContextOptionsBuilder<AppDbContext>().UseSqlServer(_connectionString).Options);
+        return new AppDbContext(new DbContextOptionsBuilder<AppDbContext>().UseSqlServer(_sql.ConnectionString).Options);
     }
 
     public string?[] HqIds(string route, string idName)
