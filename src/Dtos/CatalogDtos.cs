@@ -152,11 +152,13 @@ public class ProductContainerDto
 {
     public int ProductContainerId { get; set; }
     public DateTime? ModifyTime { get; set; }
+    public List<ProductContainerDetailDto> ProductContainerDetails { get; set; } = new();
 }
 
 public class ProductContainerDetailDto
 {
     public int ProductContainerDetailId { get; set; }
+    public int ProductContainerId { get; set; }
 }
 
 public class ArticleDto

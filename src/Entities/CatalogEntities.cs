@@ -165,12 +165,14 @@ public class ProductContainer
     [DatabaseGenerated(DatabaseGeneratedOption.None)]
     public int ProductContainerId { get; set; }
     public DateTime? ModifyTime { get; set; }
+    public ICollection<ProductContainerDetail> ProductContainerDetails { get; set; } = new List<ProductContainerDetail>();
 }
 
 public class ProductContainerDetail
 {
     [DatabaseGenerated(DatabaseGeneratedOption.None)]
     public int ProductContainerDetailId { get; set; }
+    public int ProductContainerId { get; set; }
 }
 
 public class Article : ILastUpdateTime

@@ -458,8 +458,8 @@ namespace SyncClient
         }
 
         /// <summary>
-        /// Pulls changed containers and upserts them. Every local container detail row is removed
-        /// first.
+        /// Pulls changed containers and upserts them. The local detail rows of the containers
+        /// pulled are removed first.
         /// </summary>
         private async Task SyncInProductContainers()
         {
@@ -471,21 +471,20 @@ namespace SyncClient
             // Runs before any local row is deleted. A failure here leaves the details in place.
             CheckDtos(dtos, "ProductContainers");
 
-            // Every ProductContainerDetail row is deleted, not only the rows of the containers
-            // fetched. This happens in its own SaveChanges, before the upsert starts.
-            await DeleteProductContainerDetails();
+            // Only the ProductContainerDetail rows of the containers fetched are deleted. This
+            // happens in its own SaveChanges, before the upsert starts.
+            await DeleteProductContainerDetails(dtos.Select(x => x.ProductContainerId).ToList());
             await UpsertDtos<ProductContainerDto, ProductContainer>("ProductContainers", dto => new object[] { dto.ProductContainerId },
                 false, dtos);
         }
 
         /// <summary>
-        /// Removes the whole ProductContainerDetail set from the local store.
+        /// Removes the ProductContainerDetail rows of the given containers from the local store.
         /// </summary>
-        private async Task DeleteProductContainerDetails()
+        private async Task DeleteProductContainerDetails(List<int> productContainerIds)
         {
-            // The whole table is loaded into memory so that each row can be tracked and deleted.
-            // Memory use grows with the table size.
-            var details = _context.Set<ProductContainerDetail>().ToList();
+            // The rows are loaded into memory so that each row can be tracked and deleted.
+            var details = _context.Set<ProductContainerDetail>().Where(x => productContainerIds.Contains(x.ProductContainerId)).ToList();
             _context.RemoveRange(details);
             // Commits the deletions at once. Any other pending changes on the shared context are
             // committed in the same call.
