@@ -90,12 +90,12 @@ namespace SyncClient
                         _context.Database.ExecuteSql($"exec DeliveryDocumentsVoidDocument @DeliveryDocumentId = {deliveryDocumentDto.DeliveryDocumentId}");
                         continue;
                     }
-                    // A match here needs both the id and a LastUpdateTime equal to this run's
-                    // start time. Only documents that do not match get their children fetched and
-                    // their header mapped.
+                    // A match here needs both the id and the LastUpdateTime head office reports
+                    // for the document. Only documents that do not match get their children
+                    // fetched and their header mapped.
                     var deliveryDocument = _context.DeliveryDocuments.FirstOrDefault(x =>
                         x.DeliveryDocumentId == deliveryDocumentDto.DeliveryDocumentId
-                        && x.LastUpdateTime == lastUpdateTime);
+                        && x.LastUpdateTime == deliveryDocumentDto.LastUpdateTime);
                     if (deliveryDocument == null)
                     {
                         //get det
