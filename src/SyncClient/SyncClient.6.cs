@@ -159,14 +159,17 @@ namespace SyncClient
         }
 
         /// <summary>
-        /// For each promotion, removes its store links and details, then fetches and upserts its
-        /// details again. This makes one HTTP call per promotion. It runs before
+        /// For each promotion, fetches its details, removes its store links and details, then
+        /// upserts the fetched details. This makes one HTTP call per promotion. It runs before
         /// SyncInPromotionStores in SyncInPromotionsPOS.
         /// </summary>
         private async Task SyncInPromotionDetails(List<Promotion> promotionsList)
         {
             foreach (var promotion in promotionsList)
             {
+                var promotionDetailsDtos = await client.GetFromJsonAsync<List<PromotionDetailDto>>($"PromotionDetails\\{promotion.PromotionId}\\" +
+                                                                                                   $"?storeId={storeId}&cashregisterId={cashRegister}");
+
                 _context.Entry(promotion).Collection(p => p.PromotionStores).Load();
                 _context.RemoveRange(promotion.PromotionStores);
 
@@ -178,21 +181,24 @@ namespace SyncClient
                 // deletion.
                 await _context.SaveChangesAsync();
 
-                var promotionDetailsDtos = await client.GetFromJsonAsync<List<PromotionDetailDto>>($"PromotionDetails\\{promotion.PromotionId}\\" +
-                                                                                                   $"?storeId={storeId}&cashregisterId={cashRegister}");
-
                 await UpsertDtos<PromotionDetailDto, PromotionDetail>("PromotionDetails", dto => new object[] { dto.PromotionDetailId }, true, promotionDetailsDtos);
             }
         }
 
         /// <summary>
-        /// Replaces the excluded details for the given promotions. Local rows for them are deleted
-        /// first, then head office rows for the same promotions are upserted.
+        /// Replaces the excluded details for the given promotions. Head office rows are fetched
+        /// first, then local rows for them are deleted and head office rows for the same
+        /// promotions are upserted.
         /// </summary>
         public async Task SyncPromotionDetailsExcluded(List<Int32> promotionsIds)
         {
             try
             {
+                _logger.LogInformation($"Getting Promotions details excluded");
+                //Get all promotion details excluded for all the promotion to prevent multiple calls to API
+
+                var promotionDetailsExcludedHQ = await client.GetFromJsonAsync<List<PromotionDetailsExcludedDto>>("PromotionDetailsExcluded");
+
                 _logger.LogInformation($"Deleting Promotions details excluded already present in HQ");
                 // With no ids, the delete is skipped, because "IN()" with an empty list is not
                 // valid SQL.
@@ -202,11 +208,6 @@ namespace SyncClient
                     string sql = "DELETE FROM dbo.PromotionDetailsExcluded WHERE PromotionId IN(" + string.Join(",", promotionsIds) + ")";
                     _context.Database.ExecuteSqlRaw(sql, "Inactive");
                 }
-
-                _logger.LogInformation($"Getting Promotions details excluded");
-                //Get all promotion details excluded for all the promotion to prevent multiple calls to API
-
-                var promotionDetailsExcludedHQ = await client.GetFromJsonAsync<List<PromotionDetailsExcludedDto>>("PromotionDetailsExcluded");
 
                 //Only sync in the ones that are for the promotions of this stores
                 if (promotionDetailsExcludedHQ != null && promotionDetailsExcludedHQ.Count > 0)
