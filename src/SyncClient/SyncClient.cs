@@ -206,11 +206,13 @@ where TEntity : class
                     // skipped entirely.
                     if (IsTableUpdated(tableName.ToLower()))
                     {
-                        await SyncIn<TDto, TEntity>(tableName, keySelector, useIdentityInsert);
-                        // The table is marked only after SyncIn returns. SyncIn catches its own
-                        // errors, though, so a failed download is still marked with the server
-                        // time.
-                        await MarkTableAsUpdated(tableName.ToLower());
+                        // The table is marked only when SyncIn downloaded and saved it. SyncIn
+                        // catches its own errors, so a failed table stays unmarked and is
+                        // downloaded again next run.
+                        if (await SyncIn<TDto, TEntity>(tableName, keySelector, useIdentityInsert))
+                        {
+                            await MarkTableAsUpdated(tableName.ToLower());
+                        }
                     }
                 }
 
@@ -268,7 +270,7 @@ where TEntity : class
 
             }
         }
-        public async Task SyncIn<TDto, TEntity>(string tableName, Func<TDto, object[]> keySelector, bool useIdentityInsert = false)
+        public async Task<bool> SyncIn<TDto, TEntity>(string tableName, Func<TDto, object[]> keySelector, bool useIdentityInsert = false)
         where TEntity : class
         {
 
@@ -289,11 +291,12 @@ where TEntity : class
                 }
                 CheckDtos(dtos, tableName);
                 await UpsertDtos<TDto, TEntity>(tableName, keySelector, useIdentityInsert, dtos);
-
+                return true;
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error downloading " + tableName);
+                return false;
             }
         }
         public async Task UpsertDtos<TDto, TEntity>(string tableName, Func<TDto, object[]> keySelector, bool useIdentityInsert, List<TDto> dtos) where TEntity : class
@@ -334,7 +337,17 @@ where TEntity : class
             }
             if (useIdentityInsert == false)
             {
-                await _context.SaveChangesAsync();
+                try
+                {
+                    await _context.SaveChangesAsync();
+                }
+                catch
+                {
+                    // The failed entries are dropped so later saves on the shared context do not
+                    // send them again.
+                    _context.ChangeTracker.Clear();
+                    throw;
+                }
             }
             else
             {
@@ -356,9 +369,9 @@ where TEntity : class
                 {
                     await _context.Database.ExecuteSqlRawAsync("SET IDENTITY_INSERT dbo." + quotedTableName + " OFF");
                     await _context.Database.CloseConnectionAsync();
-                    // Clearing the tracker here, and only on the identity-insert path, means the
-                    // counts of the next UpsertDtos call start from zero; on the other path
-                    // tracked entries from earlier tables stay and are counted again.
+                    // Clearing the tracker here means the counts of the next UpsertDtos call
+                    // start from zero; on the other path, unless its save failed, tracked entries
+                    // from earlier tables stay and are counted again.
                     _context.ChangeTracker.Clear();
                 }
             }
