@@ -11,6 +11,7 @@ public class LayoutDto
 public class StoreLayoutDto
 {
     public int StoreLayoutId { get; set; }
+    public DateTime? LastUpdateTime { get; set; }
 }
 
 public class ProductDto

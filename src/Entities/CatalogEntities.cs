@@ -15,6 +15,7 @@ public class Layout
 public class StoreLayout
 {
     public int StoreLayoutId { get; set; }
+    public DateTime? LastUpdateTime { get; set; }
 }
 
 public class Product

@@ -454,8 +454,8 @@ where TEntity : class
             string tableName = "";
             try
             {
-                // Both Layouts and StoreLayouts are requested from the single watermark taken from
-                // Layouts, computed before either save.
+                // Layouts and StoreLayouts are each requested from the newest LastUpdateTime of
+                // their own table, so a failed StoreLayouts step is caught up next run.
                 var maxValue = _context.Layouts.Max(x => x.LastUpdateTime);
                 var lastUpdateTime = maxValue ?? new DateTime(1900, 1, 1);
                 string lastUpdateTimeUri = Uri.EscapeDataString(lastUpdateTime.ToString("o")); // Use ISO 8601 format for consistency
@@ -471,6 +471,7 @@ where TEntity : class
 
                 tableName = "StoreLayouts";
                 _logger.LogInformation("Getting " + tableName);
+                lastUpdateTimeUri = Uri.EscapeDataString((_context.StoreLayouts.Max(x => x.LastUpdateTime) ?? new DateTime(1900, 1, 1)).ToString("o"));
 
                 var dtos1 = await GetBigDtos<StoreLayoutDto, Entities.Entities.StoreLayout>($"{tableName}?lastUpdateTime={lastUpdateTimeUri}");
                 CheckDtos(dtos1, tableName);
