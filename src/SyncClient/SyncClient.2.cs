@@ -261,7 +261,7 @@ namespace SyncClient
                     {
                         break;
                     }
-                    _logger.LogError($"Failed to get DTOs for object {typeof(TEntity)}", e);
+                    _logger.LogError(e, $"Failed to get DTOs for object {typeof(TEntity)}");
                     throw;
                 }
 

@@ -65,7 +65,7 @@ namespace SyncClient
                         // whatever has been gathered so far is kept.
                         if (ex is HttpRequestException && ex.Message.Contains("404 (Not Found)"))
                             break;
-                        _logger.LogError($"Failed to get DTOs for object {typeof(DeliveryDocument)}", ex);
+                        _logger.LogError(ex, $"Failed to get DTOs for object {typeof(DeliveryDocument)}");
                         throw;
                     }
                     // This advances the page by rewriting the skip value in place. With top=100,
@@ -119,7 +119,7 @@ namespace SyncClient
                             {
                                 if (ex is HttpRequestException && ex.Message.Contains("404 (Not Found)"))
                                     break;
-                                _logger.LogError($"Failed to get DTOs for object {typeof(DeliveryDocumentDetail)}", ex);
+                                _logger.LogError(ex, $"Failed to get DTOs for object {typeof(DeliveryDocumentDetail)}");
                                 throw;
                             }
                             url = url.Replace($"skip={skipCount}", $"skip={skipCount + top}");
@@ -145,7 +145,7 @@ namespace SyncClient
                             {
                                 if (ex is HttpRequestException && ex.Message.Contains("404 (Not Found)"))
                                     break;
-                                _logger.LogError($"Failed to get DTOs for object {typeof(EntranceGood)}", ex);
+                                _logger.LogError(ex, $"Failed to get DTOs for object {typeof(EntranceGood)}");
                                 throw;
                             }
                             url = url.Replace($"skip={skipCount}", $"skip={skipCount + top}");
@@ -173,7 +173,7 @@ namespace SyncClient
                             {
                                 if (ex is HttpRequestException && ex.Message.Contains("404 (Not Found)"))
                                     break;
-                                _logger.LogError($"Failed to get DTOs for object {typeof(Movement)}", ex);
+                                _logger.LogError(ex, $"Failed to get DTOs for object {typeof(Movement)}");
                                 throw;
                             }
                             url = url.Replace($"skip={skipCount}", $"skip={skipCount + top}");
@@ -230,7 +230,7 @@ namespace SyncClient
                         {
                             if (ex is HttpRequestException && ex.Message.Contains("404 (Not Found)"))
                                 break;
-                            _logger.LogError($"Failed to get DTOs for object {typeof(DeliveryDocumentSn)}", ex);
+                            _logger.LogError(ex, $"Failed to get DTOs for object {typeof(DeliveryDocumentSn)}");
                             throw;
                         }
                         url = url.Replace($"skip={skipCount}", $"skip={skipCount + top}");

@@ -68,17 +68,17 @@ namespace SyncClient
             {
 
                 // Missing properties leave storeId and cashRegister null, and the sync URLs then
-                // carry empty values. Convert.ToInt16 throws on values outside -32768..32767 or on
-                // non-numeric text; the catch only logs it.
+                // carry empty values. Convert.ToInt32 throws on non-numeric text; the catch only
+                // logs it.
                 var storeIdType = _context.Database.SqlQueryRaw<string>("select Convert(varchar(10),value) from sys.extended_properties where name = 'StoreId'").ToList().FirstOrDefault();
                 if (storeIdType != null)
                 {
-                    storeId = Convert.ToInt16(storeIdType);
+                    storeId = Convert.ToInt32(storeIdType);
                 }
                 var cashRegisterType = _context.Database.SqlQueryRaw<string>("select Convert(varchar(10),value) from sys.extended_properties where name = 'CashRegister'").ToList().FirstOrDefault();
                 if (cashRegisterType != null)
                 {
-                    cashRegister = Convert.ToInt16(cashRegisterType);
+                    cashRegister = Convert.ToInt32(cashRegisterType);
                 }
 
             }
