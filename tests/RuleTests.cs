@@ -61,6 +61,70 @@ public class RuleTests
     }
 
     [Fact]
+    public async Task AFailedTableStaysQueuedAndLaterTablesStillLoad()
+    {
+        // HQ answers BarcodeTypes with a row the client cannot read, and sends an order movement
+        // again with the serial number the store already holds, so that save fails.
+        await using var run = await SyncRun.StartAsync("""
+        {
+          "BarcodeTypes": [ { "barcodeTypeId": "x" } ],
+          "Banks": [ { "bankId": 1 } ],
+          "Movements/OrderMovements": [ { "movementId": 5, "modifyTime": "2026-02-01T00:00:00", "movementSns": [ { "movementSnId": 50, "movementId": 5 } ] } ],
+          "DeliveryDocuments": [ { "deliveryDocumentId": 1 } ]
+        }
+        """);
+        using (var db = run.Db())
+        {
+            db.Movements.Add(new Movement { MovementId = 5, ModifyTime = new DateTime(2026, 1, 1), MovementSns = { new MovementSn { MovementSnId = 50 } } });
+            await db.SaveChangesAsync();
+        }
+
+        run.Run("in");
+
+        using var check = run.Db();
+        Assert.Contains("banks", check.TableUpdates.Select(x => x.TableName));
+        Assert.DoesNotContain("barcodetypes", check.TableUpdates.Select(x => x.TableName));
+        Assert.Equal([1], check.DeliveryDocuments.Select(x => x.DeliveryDocumentId));
+    }
+
+    [Fact]
+    public async Task IncrementalLoadsFetchWhatChangedAndKeepWhatHeadOfficeDidNotResend()
+    {
+        // HQ answers the exclusions with a row the client cannot read, so that request fails.
+        await using var run = await SyncRun.StartAsync("""
+        {
+          "Layouts": [ { "layoutId": 1, "lastUpdateTime": "2026-03-01T00:00:00" } ],
+          "StoreLayouts": [ { "storeLayoutId": 1, "lastUpdateTime": "2026-02-01T00:00:00" } ],
+          "Promotions": [ { "promotionId": 1 } ],
+          "PromotionDetailsExcluded": [ { "promotionDetailExcludedId": "x" } ],
+          "DeliveryDocuments": [ { "deliveryDocumentId": 1, "lastUpdateTime": "2026-02-01T00:00:00" } ],
+          "DeliveryDocumentDetails": [ { "deliveryDocumentDetailsId": 11, "deliveryDocumentId": 1 } ],
+          "ProductContainers": [ { "productContainerId": 2, "modifyTime": "2026-03-01T00:00:00",
+            "productContainerDetails": [ { "productContainerDetailId": 20, "productContainerId": 2 } ] } ]
+        }
+        """);
+        using (var db = run.Db())
+        {
+            db.Layouts.Add(new Layout { LastUpdateTime = new DateTime(2026, 3, 1) });
+            db.Promotions.Add(new Promotion { PromotionId = 1 });
+            db.PromotionDetailsExcluded.Add(new PromotionDetailsExcluded { PromotionId = 1 });
+            db.IntegrationTimestamps.Add(new IntegrationTimestamp { IntegrationTimestampId = 1, Partner = "IPOS", EntityName = "EntranceGoods", Timestamp = new DateTime(2026, 1, 1) });
+            db.DeliveryDocuments.Add(new DeliveryDocument { DeliveryDocumentId = 1, LastUpdateTime = new DateTime(2026, 1, 1) });
+            db.ProductContainers.Add(new ProductContainer { ProductContainerId = 1, ModifyTime = new DateTime(2026, 2, 1) });
+            db.ProductContainerDetails.Add(new ProductContainerDetail { ProductContainerDetailId = 10, ProductContainerId = 1 });
+            await db.SaveChangesAsync();
+        }
+
+        run.Run("in");
+
+        using var check = run.Db();
+        Assert.Equal([1], check.StoreLayouts.Select(x => x.StoreLayoutId));
+        Assert.Single(check.PromotionDetailsExcluded);
+        Assert.Equal([11], check.DeliveryDocumentDetails.Select(x => x.DeliveryDocumentDetailsId));
+        Assert.Equal([10, 20], check.ProductContainerDetails.Select(x => x.ProductContainerDetailId).OrderBy(x => x));
+    }
+
+    [Fact]
     public async Task CompanyClusterAndRegisterFiltersReachHeadOffice()
     {
         await using var run = await SyncRun.StartAsync("""
