@@ -119,7 +119,7 @@ public class AutomapperProfile : Profile
         // direction: ImageIcon on an incoming product is never overwritten from the DTO, while
         // outgoing DTOs still carry it.
         CreateMap<Product, ProductDto>().ReverseMap()
-                   .ForMember(dest => dest.ImageIcon, opt => opt.Ignore()); // Ignorar aqu√≠
+                   .ForMember(dest => dest.ImageIcon, opt => opt.Ignore()); // Ignorar aquí
         CreateMap<Style, StyleDto>().ReverseMap();
         CreateMap<StyleBarcode, StyleBarcodeDto>().ReverseMap();
         CreateMap<ProductFeature, ProductFeatureDto>().ReverseMap();
@@ -148,8 +148,8 @@ public class AutomapperProfile : Profile
         // OrderActions; the reverse map built by ReverseMap still copies them from the DTO into
         // the entity.
         CreateMap<Entities.Entities.Order, OrderDto>()
-            .ForMember(dest => dest.OrderDetails, opt => opt.Ignore()) // Ignorar aqu√≠
-            .ForMember(dest => dest.OrderActions, opt => opt.Ignore()) // Ignorar aqu√≠
+            .ForMember(dest => dest.OrderDetails, opt => opt.Ignore()) // Ignorar aquí
+            .ForMember(dest => dest.OrderActions, opt => opt.Ignore()) // Ignorar aquí
             .ReverseMap();
         CreateMap<OrderDetail, OrderDetailDto>().ReverseMap();
         CreateMap<OrderAction, OrderActionDto>().ReverseMap();

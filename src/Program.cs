@@ -15,7 +15,7 @@ class Program
     /// </summary>
     static void Main(string[] args)
     {
-        // Cargar configuraci√≥n desde appsettings.json (puedes pasar otro archivo por par√°metro)
+        // Cargar configuración desde appsettings.json (puedes pasar otro archivo por parámetro)
 
         string directoryPath = @"C:\Sync\Configurations\";
 
@@ -73,7 +73,7 @@ class Program
 
     private static void ConfigureServices(IServiceCollection services, IConfiguration configuration)
     {
-        // Obtener la cadena de conexi√≥n desde appsettings.json
+        // Obtener la cadena de conexión desde appsettings.json
         var connectionString = configuration.GetConnectionString("LocalDatabase");
 
         // Si se configura correctamente, agregar SQL Server DB Context
