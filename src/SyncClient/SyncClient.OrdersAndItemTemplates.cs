@@ -165,7 +165,7 @@ namespace SyncClient
                     //get ids from local Contacts table
                     var ids = await _context.Set<Contact>().Select(x => x.ContactId).ToListAsync();
                     _logger.LogInformation("Getting AlternativeAddresses");
-                    List<AlternativeAddressDto> alternativeAdressDtos = [];
+                    List<AlternativeAddressDto> alternativeAddressDtos = [];
                     //foreach ids contact, get all alternatives address
                     foreach (var id in ids)
                     {
@@ -173,12 +173,12 @@ namespace SyncClient
                         // Contacts table.
                         var d = await client.GetFromJsonAsync<List<AlternativeAddressDto>>(
                                $"AlternativeAddresses?storeId={storeId}&cashregisterId={cashRegister}&contactId={id}");
-                        alternativeAdressDtos.AddRange(d!);
+                        alternativeAddressDtos.AddRange(d!);
                     }
 
-                    CheckDtos(alternativeAdressDtos, "AlternativeAdresses");
+                    CheckDtos(alternativeAddressDtos, "AlternativeAdresses");
                     await UpsertDtos<AlternativeAddressDto, AlternativeAddress>(
-                        "AlternativeAddresses", dto => [dto.AlternativeAddressId!], true, alternativeAdressDtos);
+                        "AlternativeAddresses", dto => [dto.AlternativeAddressId!], true, alternativeAddressDtos);
 
                     // If any step above throws, this line is skipped and the table stays flagged,
                     // so the next run tries again.

@@ -51,9 +51,9 @@ namespace SyncClient
                     uri += $"&companyId={companyId}";
                 }
                 _logger.LogInformation("Getting " + tableName);
-                var dtos = await GetBigDtos<ProductDto, Entities.Entities.Product>(uri);
-                CheckDtos(dtos, tableName);
-                await UpsertDtos<ProductDto, Entities.Entities.Product>(tableName, dto => new object[] { dto.ProductId }, false, dtos);
+                var productDtos = await GetBigDtos<ProductDto, Entities.Entities.Product>(uri);
+                CheckDtos(productDtos, tableName);
+                await UpsertDtos<ProductDto, Entities.Entities.Product>(tableName, dto => new object[] { dto.ProductId }, false, productDtos);
 
                 // Features and suppliers reuse the Products watermark, so they only arrive when
                 // changed at or after the newest local product time.
@@ -68,9 +68,9 @@ namespace SyncClient
                     uri += $"&companyId={companyId}";
                 }
                 _logger.LogInformation("Getting " + tableName);
-                var dtos4 = await GetBigDtos<ProductFeatureDto, Entities.Entities.ProductFeature>(uri);
-                CheckDtos(dtos4, tableName);
-                await UpsertDtos<ProductFeatureDto, Entities.Entities.ProductFeature>(tableName, dto => new object[] { dto.ProductFeatureId }, true, dtos4);
+                var productFeatureDtos = await GetBigDtos<ProductFeatureDto, Entities.Entities.ProductFeature>(uri);
+                CheckDtos(productFeatureDtos, tableName);
+                await UpsertDtos<ProductFeatureDto, Entities.Entities.ProductFeature>(tableName, dto => new object[] { dto.ProductFeatureId }, true, productFeatureDtos);
 
 
 
@@ -85,9 +85,9 @@ namespace SyncClient
                     uri += $"&companyId={companyId}";
                 }
                 _logger.LogInformation("Getting " + tableName);
-                var dtos3 = await GetBigDtos<ProductSupplierDto, Entities.Entities.ProductSupplier>(uri);
-                CheckDtos(dtos3, tableName);
-                await UpsertDtos<ProductSupplierDto, Entities.Entities.ProductSupplier>(tableName, dto => new object[] { dto.ProductSupplierId }, true, dtos3);
+                var productSupplierDtos = await GetBigDtos<ProductSupplierDto, Entities.Entities.ProductSupplier>(uri);
+                CheckDtos(productSupplierDtos, tableName);
+                await UpsertDtos<ProductSupplierDto, Entities.Entities.ProductSupplier>(tableName, dto => new object[] { dto.ProductSupplierId }, true, productSupplierDtos);
 
 
                 tableName = "Styles";
@@ -106,9 +106,9 @@ namespace SyncClient
                 }
 
                 _logger.LogInformation("Getting " + tableName);
-                var dtos2 = await GetBigDtos<StyleDto, Entities.Entities.Style>(uri);
-                CheckDtos(dtos2, tableName);
-                await UpsertDtos<StyleDto, Entities.Entities.Style>(tableName, dto => new object[] { dto.StyleId }, true, dtos2);
+                var styleDtos = await GetBigDtos<StyleDto, Entities.Entities.Style>(uri);
+                CheckDtos(styleDtos, tableName);
+                await UpsertDtos<StyleDto, Entities.Entities.Style>(tableName, dto => new object[] { dto.StyleId }, true, styleDtos);
 
                 tableName = "StyleBarcodes";
                 lastUpdateTime = _context.StyleBarcodes.Max(x => x.ModifyTime) ?? new DateTime(1900, 1, 1);
@@ -129,10 +129,10 @@ namespace SyncClient
                     uri += $"&companyId={companyId}";
                 }
                 _logger.LogInformation("Getting " + tableName);
-                var dtos1 = await GetBigDtos<StyleBarcodeDto, Entities.Entities.StyleBarcode>(uri);
-                CheckDtos(dtos1, tableName);
+                var styleBarcodeDtos = await GetBigDtos<StyleBarcodeDto, Entities.Entities.StyleBarcode>(uri);
+                CheckDtos(styleBarcodeDtos, tableName);
                 // Barcodes are keyed by the barcode string itself rather than a numeric id.
-                await UpsertDtos<StyleBarcodeDto, Entities.Entities.StyleBarcode>(tableName, dto => new object[] { dto.Barcode }, false, dtos1);
+                await UpsertDtos<StyleBarcodeDto, Entities.Entities.StyleBarcode>(tableName, dto => new object[] { dto.Barcode }, false, styleBarcodeDtos);
             }
             catch (Exception ex)
             {
@@ -151,7 +151,7 @@ namespace SyncClient
                 await SyncInPriceLists();
                 await SyncIn<B2bpriceListDto, B2bpriceList>("B2BPriceLists", dto => new object[] { dto.B2bpriceListId }, true);
                 await SyncIn<B2cpriceListDto, B2cpriceList>("B2CPriceLists", dto => new object[] { dto.B2cpriceListId }, true);
-                await SyncInB2BPriceListsDto();
+                await SyncInB2BPriceListDetails();
                 _logger.LogInformation("Finished executing procedure PosSyncInPriceLists");
             }
             catch (Exception e)
@@ -160,27 +160,27 @@ namespace SyncClient
             }
         }
 
-        private async Task SyncInB2BPriceListsDto()
+        private async Task SyncInB2BPriceListDetails()
         {
-            var lst = await client.GetFromJsonAsync<List<B2bpriceListDetailDto>>("B2BPriceListDetails");
+            var detailDtos = await client.GetFromJsonAsync<List<B2bpriceListDetailDto>>("B2BPriceListDetails");
             // This stays a query, so the Contains filter below runs against the local B2B lists as
             // they stand after the upsert above.
             var currentB2bPriceListsIds = _context.B2bpriceLists.Select(x => x.B2bpriceListId);
             // Details whose B2B price list is not stored locally are dropped before the upsert.
-            var lst1 = lst.Where(x => currentB2bPriceListsIds.Contains(x.B2bpriceListId)).ToList();
-            await UpsertDtos<B2bpriceListDetailDto, B2bpriceListDetail>("B2BPriceListDetails", dto => new object[] { dto.B2bpriceListDetailId }, true, lst1);
+            var localListDetailDtos = detailDtos.Where(x => currentB2bPriceListsIds.Contains(x.B2bpriceListId)).ToList();
+            await UpsertDtos<B2bpriceListDetailDto, B2bpriceListDetail>("B2BPriceListDetails", dto => new object[] { dto.B2bpriceListDetailId }, true, localListDetailDtos);
         }
 
         private async Task SyncInPriceLists()
         {
             try
             {
-                var (distributionStoreClusterId, companyId, dtosm) = await GetPriceListsDtos();
+                var (distributionStoreClusterId, companyId, priceListDtos) = await GetPriceListsDtos();
                 // Products visible to this store: its cluster or none, and its company or none.
                 // The query is deferred and re-evaluated inside the loop.
                 var productIds = _context.Products.Where(p => (p.DistributionStoreClusterId == distributionStoreClusterId || p.DistributionStoreClusterId == null) &&
                                                                (p.CreateCompanyId == null || p.CreateCompanyId == companyId)).Select(x => x.ProductId);
-                foreach (var priceList in dtosm)
+                foreach (var priceList in priceListDtos)
                 {
                     // The Products watermark is re-read for every price list, so it reflects any
                     // product changes written so far.
@@ -214,14 +214,14 @@ namespace SyncClient
             }
         }
 
-        private async Task<(int? distributionStoreClusterId, int companyId, List<PriceListDto> dtosm)> GetPriceListsDtos()
+        private async Task<(int? distributionStoreClusterId, int companyId, List<PriceListDto> priceListDtos)> GetPriceListsDtos()
         {
             var distributionStoreClusterId = GetDistributionStoreClusterId(storeId);
             var companyId = _context.Set<Store>().Where(s => s.StoreId == storeId).Select(s => s.CompanyId).First();
 
             _logger.LogInformation("Getting PriceLists");
-            var dtosm = await client.GetFromJsonAsync<List<PriceListDto>>($"PriceLists?storeId={storeId}");
-            return (distributionStoreClusterId, companyId, dtosm);
+            var priceListDtos = await client.GetFromJsonAsync<List<PriceListDto>>($"PriceLists?storeId={storeId}");
+            return (distributionStoreClusterId, companyId, priceListDtos);
         }
 
         /// <summary>

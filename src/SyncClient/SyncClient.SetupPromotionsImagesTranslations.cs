@@ -61,12 +61,12 @@ namespace SyncClient
                     {
                         // A setting is matched on StoreId, ParameterName and ParameterAttribute
                         // together. A row differing in any one of them is inserted as new.
-                        var cc = await _context.Set<StoreSetup>().FirstOrDefaultAsync(x => x.StoreId == dto.StoreId && x.ParameterName == dto.ParameterName && x.ParameterAttribute == dto.ParameterAttribute);
+                        var storeSetup = await _context.Set<StoreSetup>().FirstOrDefaultAsync(x => x.StoreId == dto.StoreId && x.ParameterName == dto.ParameterName && x.ParameterAttribute == dto.ParameterAttribute);
                         bool insert = false;
 
-                        if (cc == null)
+                        if (storeSetup == null)
                         {
-                            cc = new StoreSetup();
+                            storeSetup = new StoreSetup();
                             insert = true;
                         }
                         try
@@ -80,10 +80,10 @@ namespace SyncClient
 
                         // AutoMapper copies the DTO onto the tracked entity, so an existing row
                         // becomes Modified and a new one is Added.
-                        _mapper.Map<StoreSetupDto, StoreSetup>(dto, cc);
+                        _mapper.Map<StoreSetupDto, StoreSetup>(dto, storeSetup);
 
                         if (insert)
-                            _context.Set<StoreSetup>().Add(cc);
+                            _context.Set<StoreSetup>().Add(storeSetup);
                     }
 
 
@@ -278,12 +278,12 @@ namespace SyncClient
 
         public async Task DeleteProductImagesNotFoundInHQ()
         {
-            var productImagesSql = await client.GetFromJsonAsync<List<Int32>>($"ProductImages\\Ids");
+            var productImageIds = await client.GetFromJsonAsync<List<Int32>>($"ProductImages\\Ids");
 
             // A null or empty id list leaves all local images in place.
-            if (productImagesSql != null && productImagesSql.Count > 0)
+            if (productImageIds != null && productImageIds.Count > 0)
             {
-                string sql = "DELETE FROM ProductImages where ProductImageId NOT IN(" + string.Join(",", productImagesSql) + ")";
+                string sql = "DELETE FROM ProductImages where ProductImageId NOT IN(" + string.Join(",", productImageIds) + ")";
                 _context.Database.ExecuteSqlRaw(sql, "Inactive");
             }
 
@@ -574,10 +574,10 @@ namespace SyncClient
                     break;
 
                 case "PromotionTypes":
-                    var pomotionType = _context.Find<Entities.Entities.PromotionType>(Convert.ToInt32(translation.Key));
-                    if (pomotionType != null)
+                    var promotionType = _context.Find<Entities.Entities.PromotionType>(Convert.ToInt32(translation.Key));
+                    if (promotionType != null)
                     {
-                        pomotionType.Name = translation.Name;
+                        promotionType.Name = translation.Name;
                     }
                     break;
 

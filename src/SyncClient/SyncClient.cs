@@ -70,15 +70,15 @@ namespace SyncClient
                 // Missing properties leave storeId and cashRegister null, and the sync URLs then
                 // carry empty values. Convert.ToInt32 throws on non-numeric text; the catch only
                 // logs it.
-                var storeIdType = _context.Database.SqlQueryRaw<string>("select Convert(varchar(10),value) from sys.extended_properties where name = 'StoreId'").ToList().FirstOrDefault();
-                if (storeIdType != null)
+                var storeIdValue = _context.Database.SqlQueryRaw<string>("select Convert(varchar(10),value) from sys.extended_properties where name = 'StoreId'").ToList().FirstOrDefault();
+                if (storeIdValue != null)
                 {
-                    storeId = Convert.ToInt32(storeIdType);
+                    storeId = Convert.ToInt32(storeIdValue);
                 }
-                var cashRegisterType = _context.Database.SqlQueryRaw<string>("select Convert(varchar(10),value) from sys.extended_properties where name = 'CashRegister'").ToList().FirstOrDefault();
-                if (cashRegisterType != null)
+                var cashRegisterValue = _context.Database.SqlQueryRaw<string>("select Convert(varchar(10),value) from sys.extended_properties where name = 'CashRegister'").ToList().FirstOrDefault();
+                if (cashRegisterValue != null)
                 {
-                    cashRegister = Convert.ToInt32(cashRegisterType);
+                    cashRegister = Convert.ToInt32(cashRegisterValue);
                 }
 
             }
@@ -99,14 +99,14 @@ namespace SyncClient
             {
                 // A null body means nothing is queued; an empty list gives the same result without
                 // the log line.
-                var retVal = await client.GetFromJsonAsync<List<TableUpdateDto>>("TableUpdates");
-                if (retVal == null)
+                var serverTableUpdates = await client.GetFromJsonAsync<List<TableUpdateDto>>("TableUpdates");
+                if (serverTableUpdates == null)
                 {
                     _logger.LogInformation("All small tables are up to date");
                     return;
                 }
                 var tableUpdates = _context.TableUpdates.ToList();
-                foreach (var serverTableUpdateDto in retVal)
+                foreach (var serverTableUpdateDto in serverTableUpdates)
                 {
 
                     var clientTableUpdate = tableUpdates.FirstOrDefault(c => c.TableName.Equals(serverTableUpdateDto.TableName, StringComparison.CurrentCultureIgnoreCase));
@@ -463,19 +463,19 @@ where TEntity : class
                 tableName = "Layouts";
                 _logger.LogInformation("Getting " + tableName);
 
-                var dtos = await GetBigDtos<LayoutDto, Entities.Entities.Layout>($"{tableName}?lastUpdateTime={lastUpdateTimeUri}");
-                CheckDtos(dtos, tableName);
+                var layoutDtos = await GetBigDtos<LayoutDto, Entities.Entities.Layout>($"{tableName}?lastUpdateTime={lastUpdateTimeUri}");
+                CheckDtos(layoutDtos, tableName);
                 // Layouts are saved first so that StoreLayouts referencing them can be inserted
                 // afterwards; both use identity insert to keep server ids.
-                await UpsertDtos<LayoutDto, Entities.Entities.Layout>(tableName, dto => [dto.LayoutId], true, dtos);
+                await UpsertDtos<LayoutDto, Entities.Entities.Layout>(tableName, dto => [dto.LayoutId], true, layoutDtos);
 
                 tableName = "StoreLayouts";
                 _logger.LogInformation("Getting " + tableName);
                 lastUpdateTimeUri = Uri.EscapeDataString((_context.StoreLayouts.Max(x => x.LastUpdateTime) ?? new DateTime(1900, 1, 1)).ToString("o"));
 
-                var dtos1 = await GetBigDtos<StoreLayoutDto, Entities.Entities.StoreLayout>($"{tableName}?lastUpdateTime={lastUpdateTimeUri}");
-                CheckDtos(dtos1, tableName);
-                await UpsertDtos<StoreLayoutDto, Entities.Entities.StoreLayout>(tableName, dto => [dto.StoreLayoutId], true, dtos1);
+                var storeLayoutDtos = await GetBigDtos<StoreLayoutDto, Entities.Entities.StoreLayout>($"{tableName}?lastUpdateTime={lastUpdateTimeUri}");
+                CheckDtos(storeLayoutDtos, tableName);
+                await UpsertDtos<StoreLayoutDto, Entities.Entities.StoreLayout>(tableName, dto => [dto.StoreLayoutId], true, storeLayoutDtos);
 
 
             }
