@@ -138,7 +138,7 @@ namespace SyncClient
                     List<Movement> currentMovements = movements.Skip(i).Take(MAX_TRANSFER_MOVEMENT_QTY).ToList();
                     List<MovementDto> movementDtos = _mapper.Map<List<MovementDto>>(currentMovements);
                     HttpResponseMessage? response = await client.PostAsJsonAsync(_serverApiUrl +
-                        ("movements/transfermovements"), movementDtos);
+                        "movements/transfermovements", movementDtos);
                     int serverKeyLastMovement = await response.Content.ReadFromJsonAsync<int>();
 
                     // The original client key is kept in OldKey on both entity and DTO before
@@ -162,7 +162,7 @@ namespace SyncClient
                     // The correction must be posted after the renumbering, because it sends the
                     // DTOs carrying both OldKey and the new MovementId.
                     response = await client.PostAsJsonAsync(_serverApiUrl +
-                        ("movements/correctoldkeymovements"), movementDtos);
+                        "movements/correctoldkeymovements", movementDtos);
                     DateTime lastUpdateTime = await response.Content.ReadFromJsonAsync<DateTime>();
 
                     foreach (Movement movement in currentMovements)
@@ -175,7 +175,7 @@ namespace SyncClient
                     foreach (Movement movement in currentMovements)
                         await _context.Movements.Where(m => m.MovementId == movement.MovementId)
                             .ExecuteUpdateAsync(s => s.SetProperty(m => m.MovementId, movement.MovementId - clientKeyLastMovement + serverKeyLastMovement));
-                    _logger.LogInformation(("Transferred " + (i + currentMovements.Count) + " of " + movements.Count + " movements"));
+                    _logger.LogInformation("Transferred " + (i + currentMovements.Count) + " of " + movements.Count + " movements");
                 }
             }
             catch (Exception ex)

@@ -51,10 +51,9 @@ namespace SyncClient
                 // back empty or with a 404.
                 while (true)
                 {
-                    List<DeliveryDocumentDto> dtos = new List<DeliveryDocumentDto>();
                     try
                     {
-                        dtos = await client.GetFromJsonAsync<List<DeliveryDocumentDto>>(url);
+                        var dtos = await client.GetFromJsonAsync<List<DeliveryDocumentDto>>(url);
                         deliveryDocumentDtos.AddRange(dtos);
                         if (dtos.Count < top)
                             break;
@@ -107,10 +106,9 @@ namespace SyncClient
                         if (cashRegister != null) url += $"&cashRegister={cashRegister}";
                         while (true)
                         {
-                            List<DeliveryDocumentDetailDto> dtos = new List<DeliveryDocumentDetailDto>();
                             try
                             {
-                                dtos = await client.GetFromJsonAsync<List<DeliveryDocumentDetailDto>>(url);
+                                var dtos = await client.GetFromJsonAsync<List<DeliveryDocumentDetailDto>>(url);
                                 deliveryDocumentDetailDtos.AddRange(dtos);
                                 if (dtos.Count < top)
                                     break;
@@ -133,10 +131,9 @@ namespace SyncClient
                         if (cashRegister != null) url += $"&cashRegister={cashRegister}";
                         while (true)
                         {
-                            List<EntranceGoodDto> dtos = new List<EntranceGoodDto>();
                             try
                             {
-                                dtos = await client.GetFromJsonAsync<List<EntranceGoodDto>>(url);
+                                var dtos = await client.GetFromJsonAsync<List<EntranceGoodDto>>(url);
                                 entranceGoodDtos.AddRange(dtos);
                                 if (dtos.Count < top)
                                     break;
@@ -161,10 +158,9 @@ namespace SyncClient
                         if (cashRegister != null) url += $"&cashRegister={cashRegister}";
                         while (true)
                         {
-                            List<MovementDto> dtos = new List<MovementDto>();
                             try
                             {
-                                dtos = await client.GetFromJsonAsync<List<MovementDto>>(url);
+                                var dtos = await client.GetFromJsonAsync<List<MovementDto>>(url);
                                 movementDtos.AddRange(dtos);
                                 if (dtos.Count < top)
                                     break;
@@ -218,10 +214,9 @@ namespace SyncClient
                     if (cashRegister != null) url += $"&cashRegister={cashRegister}";
                     while (true)
                     {
-                        List<DeliveryDocumentSnDto> dtos = new List<DeliveryDocumentSnDto>();
                         try
                         {
-                            dtos = await client.GetFromJsonAsync<List<DeliveryDocumentSnDto>>(url);
+                            var dtos = await client.GetFromJsonAsync<List<DeliveryDocumentSnDto>>(url);
                             deliveryDocumentSnDtos.AddRange(dtos);
                             if (dtos.Count < top)
                                 break;

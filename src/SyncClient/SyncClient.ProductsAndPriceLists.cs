@@ -203,8 +203,7 @@ namespace SyncClient
 
                     // The header is upserted before its details so details never point at a
                     // missing price list.
-                    var dtos1 = new List<PriceListDto>() { priceList };
-                    await UpsertDtos<PriceListDto, PriceList>("PriceLists", dto => new object[] { dto.PriceListId }, true, dtos1);
+                    await UpsertDtos<PriceListDto, PriceList>("PriceLists", dto => new object[] { dto.PriceListId }, true, [priceList]);
                     await UpsertDtos<PriceListsDetailDto, PriceListsDetail>("PriceListsDetails", dto => new object[] { dto.PriceListDetailId }, true, dtoDetail);
                 }
             }
@@ -239,10 +238,9 @@ namespace SyncClient
             }
             while (true)
             {
-                var currentDtos = new List<TDto>();
                 try
                 {
-                    currentDtos = await client.GetFromJsonAsync<List<TDto>>(url);
+                    var currentDtos = await client.GetFromJsonAsync<List<TDto>>(url);
                     dtos.AddRange(currentDtos);
 
                     // A short page marks the end. For example, with top 500, pages of 500, 500 and

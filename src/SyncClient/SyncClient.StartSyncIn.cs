@@ -445,9 +445,8 @@ namespace SyncClient
         private async Task SyncInExternalMovements()
         {
             string controller = $"Movements\\ExternalMovements";
-            // The cast to DateTime? makes Max return null on an empty table instead of throwing.
-            // The 1900-01-01 fallback then requests every row.
-            DateTime lastUpdateTime = _context.Movements.Max(x => (DateTime?)x.ModifyTime) ?? new DateTime(1900, 1, 1);
+            // Max gives null on an empty table. The 1900-01-01 fallback then requests every row.
+            DateTime lastUpdateTime = _context.Movements.Max(x => x.ModifyTime) ?? new DateTime(1900, 1, 1);
             // The "o" round-trip format keeps the full fraction of a second, for example
             // 1900-01-01T00:00:00.0000000. It is escaped because it contains ':' and may contain
             // '+'.
@@ -465,7 +464,7 @@ namespace SyncClient
         {
             string controller = $"ProductContainers";
             // An empty local table falls back to 1900-01-01, so all containers are requested.
-            DateTime lastUpdateTime = _context.ProductContainers.Max(x => (DateTime?)x.ModifyTime) ?? new DateTime(1900, 1, 1);
+            DateTime lastUpdateTime = _context.ProductContainers.Max(x => x.ModifyTime) ?? new DateTime(1900, 1, 1);
             controller += $"?lastUpdateTime={Uri.EscapeDataString(lastUpdateTime.ToString("o"))}";
             List<ProductContainerDto>? dtos = await GetBigDtos<ProductContainerDto, ProductContainer>(controller);
             // Runs before any local row is deleted. A failure here leaves the details in place.

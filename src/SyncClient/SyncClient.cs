@@ -144,8 +144,7 @@ namespace SyncClient
 
                 _logger.LogInformation("Getting PromotionStores");
 
-                var dtos = new List<PromotionStoreDto>();
-                dtos = await client.GetFromJsonAsync<List<PromotionStoreDto>>("PromotionStores" + $"?storeId={storeId}&cashregisterId={cashRegister}");
+                var dtos = await client.GetFromJsonAsync<List<PromotionStoreDto>>("PromotionStores" + $"?storeId={storeId}&cashregisterId={cashRegister}");
                 CheckDtos(dtos, "PromotionStores");
                 foreach (var dto in dtos)
                 {
@@ -279,7 +278,7 @@ where TEntity : class
             {
                 _logger.LogInformation("Getting " + tableName);
 
-                var dtos = new List<TDto>();
+                List<TDto>? dtos;
                 // Causes are fetched by language rather than by store and register.
                 if (tableName == "Causes")
                 {
