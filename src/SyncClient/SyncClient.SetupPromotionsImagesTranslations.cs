@@ -88,8 +88,8 @@ namespace SyncClient
 
 
 
-                    var changedEntriesCopy2 = _context.ChangeTracker.Entries<StoreSetup>().Where(e => e.State == EntityState.Added).Count();
-                    var deteleESsd = _context.ChangeTracker.Entries<StoreSetup>().Where(e => e.State == EntityState.Modified).Count();
+                    var addedEntriesCount = _context.ChangeTracker.Entries<StoreSetup>().Where(e => e.State == EntityState.Added).Count();
+                    var modifiedEntriesCount = _context.ChangeTracker.Entries<StoreSetup>().Where(e => e.State == EntityState.Modified).Count();
 
                     // IDENTITY_INSERT applies only to the session that set it. Opening the
                     // connection explicitly keeps the ON, the save and the OFF on one connection;
